@@ -40,8 +40,9 @@ namespace SecondScreen
         private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         public override void OnFrameworkInitializationCompleted()
         {
+            LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(System.IO.Path.Combine(AppContext.BaseDirectory, "logconfig.nlog"));
             // The serial number variable is used in the - logconfig.nlog file.
-            LogManager.Configuration.Variables["SerialNumber"] = new SimpleLayout("GetMacAddress");
+            LogManager.Configuration.Variables["SerialNumber"] = new SimpleLayout(EnvironmentService.GetMacAddress());
 
             // This is subscribed before the database load and the service starts, so an exception
             // that escapes them unhandled is still logged.
@@ -54,6 +55,7 @@ namespace SecondScreen
 
             // Start the middleware service
             middlewareService = new MiddlewareService(secondScreenConfiguration);
+            middlewareService.RestartServices += MiddlewareService_RestartServices;
             middlewareService.Start();
 
             // Start the UDP Messages Hub
@@ -95,6 +97,15 @@ namespace SecondScreen
             base.OnFrameworkInitializationCompleted();
         }
         
+        /// <summary>
+        /// SoftReboot: the middleware loops end and start again.
+        /// </summary>
+        private void MiddlewareService_RestartServices(object sender, EventArgs e)
+        {
+            middlewareService.Stop();
+            middlewareService.Start();
+        }
+
         /// <summary>
         /// This only logs. The runtime still ends the process after the handler returns.
         /// </summary>

@@ -13,7 +13,7 @@ namespace SecondScreen
         /// </summary>
         public bool SupportsRecycling => false;
 
-        public IControl Build(object data)
+        public Control Build(object data)
         {
             // For example, SecondScreen.ViewModels.SalesViewModel becomes
             // SecondScreen.Views.SalesView. Every occurrence of "ViewModel" is replaced, including

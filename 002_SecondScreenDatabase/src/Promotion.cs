@@ -48,6 +48,18 @@ namespace SecondScreen.Database
 
         SplitScreenVideoSmall = 7,
 
-        SplitScreenVideoLarge = 8
+        SplitScreenVideoLarge = 8,
+
+        IMAGE = 9,
+
+        ADVERTISEMENT = 10,
+
+        VIDEO = 11,
+
+        HTML_APP = 12,
+
+        Video = VIDEO,
+
+        Audio = 13
     }
 }

@@ -209,9 +209,9 @@ namespace SecondScreen.Services
         public void RunHeartbeat(TimeSpan interval)
         {          
 
-            // The loop reads the cts field on each pass, so a later Start that replaces cts also
-            // lets loops from an earlier start keep running.
-            while (!cts.IsCancellationRequested)
+            // The token of the Start that began this loop, so a later Start does not keep it running.
+            CancellationToken token = cts.Token;
+            while (!token.IsCancellationRequested)
             {
                 //Send Heartbeat to Middleware Service
                 string payload;
@@ -270,7 +270,7 @@ namespace SecondScreen.Services
                 RunUpdateMetadata();
 
                 //Pauses the thread for the passed-in interval
-                cts.Token.WaitHandle.WaitOne(interval);
+                token.WaitHandle.WaitOne(interval);
             }
         }
 
@@ -351,7 +351,8 @@ namespace SecondScreen.Services
         {
             // PromotionUpdate is raised after every pass, even when the fetch failed and nothing
             // in the database changed.
-            while (!cts.IsCancellationRequested)
+            CancellationToken token = cts.Token;
+            while (!token.IsCancellationRequested)
             {
                 //Updates the device's promotions
                 UpdatePromotions();
@@ -360,7 +361,7 @@ namespace SecondScreen.Services
                 PromotionUpdate?.Invoke(this, EventArgs.Empty);
 
                 //Pauses the thread for the passed-in interval
-                cts.Token.WaitHandle.WaitOne(interval);
+                token.WaitHandle.WaitOne(interval);
             }
         }
 
@@ -624,14 +625,15 @@ namespace SecondScreen.Services
         public void RunPostMessages(TimeSpan interval)
         {
 
-            while (!cts.IsCancellationRequested)
+            CancellationToken token = cts.Token;
+            while (!token.IsCancellationRequested)
             {
 
                 //Posts the device's unsent messages
                 PostMessages();
 
                 //Pauses the thread for the passed-in interval
-                cts.Token.WaitHandle.WaitOne(interval);
+                token.WaitHandle.WaitOne(interval);
             }
         }
         #endregion

@@ -39,7 +39,7 @@ namespace SecondScreen.ViewModels
         private Timer delayTimer;
         private VideoViewer videoWindow;
         private int time;
-        private int currentPromoIndex;
+        private int currentPromoIndex = -1;
         private int imageDisplayTime;
         private int width;
         private int height;
@@ -411,7 +411,7 @@ namespace SecondScreen.ViewModels
             if (Promotions.Any())
             {
                 // When the index is past the end, the logo is shown and END_OF_PROMOTIONS asks for
-                // a new list; the next tick wraps the index back to 0.
+                // a new list; the index goes before the first item, so the next tick shows item 0.
                 if (currentPromoIndex < Promotions.Count())
                 {
                     DisplayPromotion(Promotions.ElementAtOrDefault(currentPromoIndex));
@@ -423,6 +423,7 @@ namespace SecondScreen.ViewModels
                     DisplayPromotion(null, true);
                     MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage<PromotionsMessage>(
                         new PromotionsMessage() { Type = MessageType.END_OF_PROMOTIONS }, "GetPromotions"));
+                    GetNextPromoIndex(-1);
                 }
             }
             else
@@ -430,6 +431,7 @@ namespace SecondScreen.ViewModels
                 DisplayPromotion(null, true);
                 MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage<PromotionsMessage>(
                     new PromotionsMessage() { Type = MessageType.GET_PROMOTIONS }, "GetPromotions"));
+                GetNextPromoIndex(-1);
             }
         }
 

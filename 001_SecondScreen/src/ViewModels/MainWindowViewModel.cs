@@ -61,7 +61,8 @@ namespace SecondScreen.ViewModels
             adsSide = Sides.RIGHT;
             // Promotion notifications reload the promotions and, on END_OF_PROMOTIONS, swap which
             // side sales and ads use.
-            MessengerInstance.Register<NotificationMessage<PromotionsMessage>>(this, MessageRequest);
+            MessengerInstance.Register<NotificationMessage<PromotionsMessage>>(this, "PromotionEnded", MessageRequest);
+            MessengerInstance.Register<NotificationMessage<PromotionsMessage>>(this, "GetPromotions", MessageRequest);
         }
 
         /// <summary>
@@ -91,6 +92,9 @@ namespace SecondScreen.ViewModels
             // One-shot: Enabled turns false on elapse, which CheckForPromotions reads as the quiet
             // period having passed.
             clearTimer.AutoReset = false;
+            // New promotions from the server are loaded on the UI thread, like the other promotion
+            // messages.
+            middlewareService.PromotionUpdate += (sender, e) => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => CheckForPromotions(MessageType.NEW_PROMOTION));
         }
         private void ClearTimer_Elapsed(object sender, ElapsedEventArgs e)
         {

@@ -40,7 +40,7 @@ namespace SecondScreen.Views
         /// </summary>
         public nint GetHandle()
         {
-            return PlatformImpl.Handle.Handle;
+            return TryGetPlatformHandle().Handle;
         }
     }
 }

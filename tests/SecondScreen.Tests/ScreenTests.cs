@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using SecondScreen.Services;
+using SecondScreen.ViewModels;
+using SecondScreen.Views;
+using Xunit;
+
+namespace SecondScreen.Tests
+{
+    /// <summary>
+    /// Jobs 1 to 4: the start, the sales screen and the ads, through the App that TestApp starts.
+    /// </summary>
+    public class ScreenTests
+    {
+        private static MainWindowViewModel ViewModel => TestApp.App.mainWindowViewModel;
+
+        private static bool AdsOnly()
+        {
+            return ViewModel.VMMain.FullContentVisible && ViewModel.VMMain.FullContent == ViewModel.VMAds;
+        }
+
+        private static bool SalesShownWith(object view)
+        {
+            return !ViewModel.VMMain.FullContentVisible && (ViewModel.VMMain.LeftContent == view || ViewModel.VMMain.RightContent == view);
+        }
+
+        private static string Sale(bool canceled, string name)
+        {
+            return "[{\"Canceled\":" + canceled.ToString().ToLowerInvariant() + ",\"Processed\":\"2026-12-14T10:00:00\",\"Products\":[{\"Count\":2,\"Name\":\"" + name + "\",\"Price\":\"2.50\"}]}]";
+        }
+
+        [AvaloniaFact]
+        public void Start_ShowsFullScreenAdsInABlackWindowAndLogsTheMac()
+        {
+            Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "SecondScreen.db")));
+            Assert.Equal(SystemDecorations.None, TestApp.App.main.SystemDecorations);
+            Assert.Equal(WindowState.Maximized, TestApp.App.main.WindowState);
+            Assert.Same(ViewModel.VMMain, ViewModel.Content);
+            Assert.True(TestApp.WaitFor(AdsOnly, 70));
+            Assert.Equal(Models.Sides.FULL, ViewModel.VMAds.DisplaySide);
+            string log = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", "SecondScreen.log"));
+            Assert.Contains(" " + EnvironmentService.GetMacAddress() + " INFO", log);
+        }
+
+        [AvaloniaFact]
+        public void F8_ClosesTheWindow()
+        {
+            var window = new MainWindow { DataContext = ViewModel };
+            window.Show();
+            window.KeyReleaseQwerty(PhysicalKey.F8, RawInputModifiers.None);
+            Assert.False(window.IsVisible);
+        }
+
+        [AvaloniaFact]
+        public void Sale_FlashesItsStatusThenIsListedBesideTheAds()
+        {
+            TestApp.SendUdp(Sale(false, "Cola"));
+            Assert.True(TestApp.WaitFor(() => SalesShownWith(ViewModel.VMStatus), 5));
+            Assert.Equal(Colors.DarkSlateBlue, ViewModel.VMStatus.BGColor.Color);
+            Assert.True(TestApp.WaitFor(() => SalesShownWith(ViewModel.VMSales), 5));
+            Assert.Contains(ViewModel.VMAds, new[] { ViewModel.VMMain.LeftContent, ViewModel.VMMain.RightContent });
+            var sale = (Grid)((Border)ViewModel.VMSales.SalesContent.Children[^2]).Child;
+            Assert.Equal(Colors.DarkGreen, ((ISolidColorBrush)sale.Background).Color);
+
+            TestApp.Pause(1.2);
+            TestApp.SendUdp(Sale(true, "Crisps"));
+            Assert.True(TestApp.WaitFor(() => SalesShownWith(ViewModel.VMStatus), 5));
+            Assert.Equal(Colors.DarkOrange, ViewModel.VMStatus.BGColor.Color);
+            Assert.True(TestApp.WaitFor(() => SalesShownWith(ViewModel.VMSales), 5));
+            sale = (Grid)((Border)ViewModel.VMSales.SalesContent.Children[^2]).Child;
+            Assert.Equal(Colors.DarkRed, ((ISolidColorBrush)sale.Background).Color);
+        }
+
+        [AvaloniaFact]
+        public void Datagram_ThatIsNotSales_ChangesNothing()
+        {
+            Assert.True(TestApp.WaitFor(AdsOnly, 70));
+            TestApp.SendUdp("hello till");
+            TestApp.Pause(1.5);
+            Assert.True(AdsOnly());
+            Assert.Contains("Unable to process UDP message - content: hello till", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", "SecondScreen.log")));
+        }
+
+        [AvaloniaFact]
+        public void Sales_GoAfterTheQuietPeriodAndTheAdsFillTheScreen()
+        {
+            Assert.True(TestApp.WaitFor(AdsOnly, 70));
+            TestApp.SendUdp(Sale(false, "Water"));
+            Assert.True(TestApp.WaitFor(() => SalesShownWith(ViewModel.VMSales), 5));
+            DateTime listed = DateTime.UtcNow;
+            Assert.True(TestApp.WaitFor(AdsOnly, 45));
+            Assert.InRange((DateTime.UtcNow - listed).TotalSeconds, 25, 45);
+            Assert.Equal(Models.Sides.FULL, ViewModel.VMAds.DisplaySide);
+        }
+
+        [AvaloniaFact]
+        public void Ads_RotateImagesVideoAndLogo_AndANewFileReachesTheScreen()
+        {
+            var seen = new List<string>();
+            void Record()
+            {
+                string item = ViewModel.VMAds.PlayVideoEnabled ? "video" : ViewModel.VMAds.AdImage?.PixelSize.ToString();
+                if (item != "1, 1" && (seen.Count == 0 || seen[^1] != item))
+                {
+                    seen.Add(item);
+                }
+            }
+            // first.png is 40x30, second.png 50x30, the logo 320x180.
+            Assert.True(TestApp.WaitFor(() => { Record(); return seen.Count(x => x == "320, 180") >= 2; }, 40));
+            // Between two logos, one round: each promotion once, in the database's order.
+            int logo = seen.IndexOf("320, 180");
+            int nextLogo = seen.IndexOf("320, 180", logo + 1);
+            Assert.Equal(new[] { "40, 30", "50, 30", "video" }, seen.GetRange(logo + 1, nextLogo - logo - 1).OrderBy(x => x));
+
+            string added = Path.Combine(TestApp.PromotionsFolder, "added.png");
+            File.Copy(Path.Combine(TestApp.DataFolder, "added.png"), added);
+            try
+            {
+                Assert.True(TestApp.WaitFor(() => ViewModel.VMAds.AdImage?.PixelSize == new PixelSize(60, 30), 40));
+            }
+            finally
+            {
+                File.Delete(added);
+            }
+        }
+    }
+}
