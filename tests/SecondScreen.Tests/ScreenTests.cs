@@ -103,8 +103,19 @@ namespace SecondScreen.Tests
         }
 
         [AvaloniaFact]
-        public void Ads_RotateImagesVideoAndLogo_AndANewFileReachesTheScreen()
+        public void Ads_RotateImagesVideoAndLogo_SwapSidesWithTheSales_AndANewFileReachesTheScreen()
         {
+            // The logo ends the list; from then on sales and ads take each other's side.
+            TestApp.SendUdp(Sale(false, "Tea"));
+            Assert.True(TestApp.WaitFor(() => SalesShownWith(ViewModel.VMSales), 5));
+            var salesSide = ViewModel.VMSales.DisplaySide;
+            Assert.True(TestApp.WaitFor(() => ViewModel.VMAds.AdImage?.PixelSize != new PixelSize(320, 180), 5));
+            Assert.True(TestApp.WaitFor(() => ViewModel.VMAds.AdImage?.PixelSize == new PixelSize(320, 180), 40));
+            TestApp.SendUdp(Sale(false, "Coffee"));
+            Assert.True(TestApp.WaitFor(() => SalesShownWith(ViewModel.VMSales) && ViewModel.VMSales.SalesContent.Children.Count == 4, 5));
+            Assert.NotEqual(salesSide, ViewModel.VMSales.DisplaySide);
+            Assert.Equal(salesSide, ViewModel.VMAds.DisplaySide);
+
             var seen = new List<string>();
             void Record()
             {

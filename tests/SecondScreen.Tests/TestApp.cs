@@ -35,6 +35,19 @@ namespace SecondScreen.Tests
 
         public static AppBuilder BuildAvaloniaApp()
         {
+            // The database and the stand-in are made once, even if the builder is asked for again.
+            if (StubUri == null)
+            {
+                Prepare();
+            }
+            return AppBuilder.Configure<App>()
+                .UseSkia()
+                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                .UseReactiveUI();
+        }
+
+        private static void Prepare()
+        {
             File.Delete(Path.Combine(AppContext.BaseDirectory, "SecondScreen.db"));
             PromotionsFolder = Directory.CreateTempSubdirectory("promotions").FullName;
             foreach (string file in new[] { "first.png", "second.png", "clip.mp4" })
@@ -59,11 +72,6 @@ namespace SecondScreen.Tests
             StoreSettings(("Name", DeviceName), ("MiddlewareUri", StubUri), ("MiddlewareUsername", "tester"), ("MiddlewarePassword", "secret"),
                 ("MiddlewareSendHeartbeat", "1"), ("MiddlewareSendMessages", "1"), ("MiddlewareUpdatePromotions", "2"),
                 ("UDPPort", UdpPort.ToString()), ("ImageDisplayTime", "1"), ("StatusFlashDelay", "1"));
-
-            return AppBuilder.Configure<App>()
-                .UseSkia()
-                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-                .UseReactiveUI();
         }
 
         public static App App => (App)Application.Current;

@@ -61,8 +61,7 @@ namespace SecondScreen.ViewModels
             adsSide = Sides.RIGHT;
             // Promotion notifications reload the promotions and, on END_OF_PROMOTIONS, swap which
             // side sales and ads use.
-            MessengerInstance.Register<NotificationMessage<PromotionsMessage>>(this, "PromotionEnded", MessageRequest);
-            MessengerInstance.Register<NotificationMessage<PromotionsMessage>>(this, "GetPromotions", MessageRequest);
+            MessengerInstance.Register<NotificationMessage<PromotionsMessage>>(this, MessageRequest);
         }
 
         /// <summary>
