@@ -19,9 +19,18 @@ namespace SecondScreen.Database
         public DbSet<Message> Messages { get; set; }
         public DbSet<Setting> Settings { get; set; }
 
+        private static bool created;
+
+        /// <summary>
+        /// The database is made, when it is missing, by the first context of the process only.
+        /// </summary>
         public EFDBContext()
         {
-            Database.EnsureCreated();
+            if (!created)
+            {
+                Database.EnsureCreated();
+                created = true;
+            }
         }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
