@@ -52,7 +52,21 @@ namespace UDPMessagesHub
         {            
             _ = Task.Factory.StartNew(async () =>
             {                
-                using (var udpClient = new UdpClient(UDPPort))
+                UdpClient udpClient;
+                try
+                {
+                    udpClient = new UdpClient(UDPPort);
+                }
+                catch (Exception ex)
+                {
+                    // The port could not be had, for example when another program holds it; clearing
+                    // cts lets a later Start try again.
+                    logger.Error(ex, "Unable to listen for UDP messages on port " + UDPPort);
+                    cts.Dispose();
+                    cts = null;
+                    return;
+                }
+                using (udpClient)
                 {
                     // The token is checked only between receives, so Stop takes effect after the
                     // next datagram arrives or the receive fails.

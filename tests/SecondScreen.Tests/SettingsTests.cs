@@ -13,7 +13,7 @@ namespace SecondScreen.Tests
             var stored = new SecondScreenConfiguration().LoadFromDB();
             Assert.Equal(TestApp.DeviceName, stored.Name);
             Assert.Equal(TestApp.UdpPort, stored.UDPPort);
-            Assert.Equal(1, stored.StatusFlashDelay);
+            Assert.Equal(2, stored.StatusFlashDelay);
 
             using (var db = new EFDBContext())
             {

@@ -71,7 +71,7 @@ namespace SecondScreen.Tests
             }
             StoreSettings(("Name", DeviceName), ("MiddlewareUri", StubUri), ("MiddlewareUsername", "tester"), ("MiddlewarePassword", "secret"),
                 ("MiddlewareSendHeartbeat", "1"), ("MiddlewareSendMessages", "1"), ("MiddlewareUpdatePromotions", "2"),
-                ("UDPPort", UdpPort.ToString()), ("ImageDisplayTime", "1"), ("StatusFlashDelay", "1"));
+                ("UDPPort", UdpPort.ToString()), ("ImageDisplayTime", "1"), ("StatusFlashDelay", "2"));
         }
 
         public static App App => (App)Application.Current;

@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using static SecondScreen.Services.ShellService;
@@ -300,10 +301,10 @@ namespace SecondScreen.Services
                 else
                 {                    
                     logger.Info("Middleware Service - PostMetadata - Successfully sent metadata to Middleware");
+                    // The hash is stored only once the server has the metadata, so a failed send is
+                    // tried again after the next heartbeat.
+                    metadataHash = md5;
                 }
-                // The hash is stored even when the send fails, so a failed update is not retried
-                // until the metadata changes or a DataSync clears the hash.
-                metadataHash = md5;
             }
         }
 
@@ -366,8 +367,10 @@ namespace SecondScreen.Services
         }
 
         /// <summary>
-        /// Updates the promotions list with what comes from the server
+        /// Updates the promotions list with what comes from the server. The promotions worker and
+        /// a DataSync command on the heartbeat thread take turns here.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdatePromotions()
         {
             try
@@ -414,6 +417,7 @@ namespace SecondScreen.Services
                         db.SaveChanges();
 
                         logger.Info($"MiddlewareService UpdatePromotions - Saved {promotions.Count()} Promotions to the Database");                                        
+                        LastPromotionUpdate = DateTime.UtcNow;
 
                         //Down load datafiles
                         if (promotions.Any())

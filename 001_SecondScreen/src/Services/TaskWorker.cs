@@ -48,8 +48,8 @@ namespace SecondScreen.Services
 
         public void Restart()
         {
-            // The old source is cancelled and disposed first, so an action still holding it must
-            // not read its WaitHandle afterwards.
+            // The old source is cancelled and disposed first, unless Stop already did, so an
+            // action still holding it must not read its WaitHandle afterwards.
             Stop();
             TaskCts = new CancellationTokenSource();                        
             Task.Factory.StartNew(
@@ -61,9 +61,12 @@ namespace SecondScreen.Services
 
         public void Stop()
         {
-            // A second Stop call throws, because the source has already been disposed.
-            TaskCts.Cancel();
-            TaskCts.Dispose();
+            // A source that is already cancelled was disposed by an earlier Stop.
+            if (!TaskCts.IsCancellationRequested)
+            {
+                TaskCts.Cancel();
+                TaskCts.Dispose();
+            }
         }
     }
 }

@@ -58,6 +58,12 @@ namespace SecondScreen.ViewModels
             get { return _adImage; }
             set
             {
+                // A decoded promotion image is released when it is replaced; Blank and the logo
+                // are kept for reuse.
+                if (_adImage != null && _adImage != value && _adImage != Blank && _adImage != logoImage)
+                {
+                    _adImage.Dispose();
+                }
                 _adImage = value;
                 RaisePropertyChanged(nameof(AdImage));
             }
@@ -156,6 +162,7 @@ namespace SecondScreen.ViewModels
 
         public void CancelPlayTimer()
         {
+            playTimer.Stop();
             PlayTimeEnded();
         }
 
@@ -173,13 +180,16 @@ namespace SecondScreen.ViewModels
                 if (Program.IsRunningInLinux())
                 {
                     digits = string.Empty;
+                    width = 0;
+                    height = 0;
+                    time = 0;
                     // mplayer -identify prints ID_NAME=value lines; splitting on '=' puts each
                     // value at the start of the piece after its key.
                     info = ShellService.Bash($"mplayer -vo null -ao null -identify -frames 0 {QuoteForShell(VideoPath)}");
 
                     data = info.Split('=');
-                    // Width and height keep their values from the previous video if these keys are
-                    // missing. A key in the last piece would read past the array end.
+                    // Width, height and time stay zero if these keys are missing. A key in the last
+                    // piece would read past the array end.
                     for (int i = 0; i < data.Length; i++)
                     {
                         if (data[i].Contains("ID_VIDEO_WIDTH"))
@@ -362,8 +372,8 @@ namespace SecondScreen.ViewModels
         }
 
         /// <summary>
-        /// Also used to cut an item short. It kills the player, closes any video window on the UI
-        /// thread, and restarts the 3 second gap. AdImage is set from the timer thread.
+        /// Also used to cut an item short. It kills the player, closes any video window and blanks
+        /// the image on the UI thread, and restarts the 3 second gap.
         /// </summary>
         private void PlayTimeEnded()
         {
@@ -381,7 +391,11 @@ namespace SecondScreen.ViewModels
             }
             delayTimer.Stop();
             delayTimer.Start();
-            AdImage = Blank;
+            Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                AdImage = Blank;
+            }, Avalonia.Threading.DispatcherPriority.Normal
+            );
         }
 
         /// <summary>
@@ -436,8 +450,8 @@ namespace SecondScreen.ViewModels
         }
 
         /// <summary>
-        /// With displayLogo false, item must not be null; a null item throws and is only logged,
-        /// and then no timer is started, so the cycle stops.
+        /// With displayLogo false, item must not be null. An item that cannot be shown is logged and
+        /// the 3 second gap starts again, so the cycle goes on with the next one.
         /// </summary>
         private void DisplayPromotion(PromotionData item, bool displayLogo = false)
         {
@@ -472,6 +486,7 @@ namespace SecondScreen.ViewModels
             catch (Exception ex)
             {
                 logger.Error(ex, $"Error displaying promotion or logo");
+                delayTimer.Start();
             }
         }
         #endregion

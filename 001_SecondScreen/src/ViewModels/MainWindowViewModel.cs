@@ -137,10 +137,13 @@ namespace SecondScreen.ViewModels
         {
             try
             {
-                // Runs on the hub's thread; the list is copied before it goes to the UI thread so
-                // later additions do not change what is shown.
-                currentSales.AddRange(JsonConvert.DeserializeObject<List<SaleData>>(e));
-                SalesUpdates(currentSales.ToList(), true);
+                // Runs on the hub's thread, so the list is changed on the UI thread, in turn with the
+                // other sales jobs; it is copied so later additions do not change what is shown.
+                Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
+                {
+                    currentSales.AddRange(JsonConvert.DeserializeObject<List<SaleData>>(e));
+                    SalesUpdates(currentSales.ToList(), true);
+                }, Avalonia.Threading.DispatcherPriority.Normal);
             }
             catch (Exception ex)
             {
@@ -160,8 +163,8 @@ namespace SecondScreen.ViewModels
             SalesUpdates();
         }
         /// <summary>
-        /// Null or empty sales clear the screen. newSale true flashes the status first and sets
-        /// currentSales after the delay; false shows the list at once.
+        /// Null or empty sales clear the screen. newSale true flashes the status first and shows the
+        /// list after the delay; false shows the list at once.
         /// </summary>
         private void SalesUpdates(List<SaleData> sales = null, bool newSale = false)
         {
@@ -189,7 +192,6 @@ namespace SecondScreen.ViewModels
                     else
                     {
                         VMMain.SetContent(VMSales, VMAds);
-                        currentSales = sales;
                     }
                     // The quiet-period timer starts only with fewer than two sales listed, so
                     // several sales stay on screen until they are removed.
@@ -214,7 +216,8 @@ namespace SecondScreen.ViewModels
         }
         /// <summary>
         /// async void so the UI-thread caller is not held during the delay; the sales list replaces
-        /// the status after StatusFlashDelay seconds, e.g. 3 gives 3000 ms.
+        /// the status after StatusFlashDelay seconds, e.g. 3 gives 3000 ms. currentSales already
+        /// holds these sales, and any that came or went during the delay.
         /// </summary>
         private async void FlashStatus(List<SaleData> sales)
         {
@@ -228,7 +231,6 @@ namespace SecondScreen.ViewModels
                 await Task.Delay(statusDelay * 1000);
             }
             VMMain.SetContent(VMSales, VMAds);
-            currentSales = sales;
         }
         public void KeyUpHandler(Key key)
         {

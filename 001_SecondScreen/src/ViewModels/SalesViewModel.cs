@@ -117,7 +117,7 @@ namespace SecondScreen.ViewModels
                 {
                     sales = new Grid
                     {
-                        ColumnDefinitions = new ColumnDefinitions("0.7*,8*,*")
+                        ColumnDefinitions = new ColumnDefinitions("0.7*,7*,*")
                     };
                     tb = new TextBlock() { Text = prod.Count.ToString(), Foreground = white, FontSize = fntSize, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center };
                     Grid.SetColumn(tb, 0);
