@@ -58,8 +58,6 @@ namespace SecondScreen.Database
 
         HTML_APP = 12,
 
-        Video = VIDEO,
-
         Audio = 13
     }
 }

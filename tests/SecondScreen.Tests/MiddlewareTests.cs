@@ -155,7 +155,7 @@ namespace SecondScreen.Tests
             using (var db = new EFDBContext())
             {
                 var image = new PromotionDTO { Id = 900001, PlacementType = (int)PlacementTypes.IMAGE, Title = "photo", DataFileGuid = Guid.NewGuid() };
-                var video = new PromotionDTO { Id = 900002, PlacementType = (int)PlacementTypes.Video, Title = "clip", DataFileGuid = Guid.NewGuid() };
+                var video = new PromotionDTO { Id = 900002, PlacementType = (int)PlacementTypes.VIDEO, Title = "clip", DataFileGuid = Guid.NewGuid() };
                 service.AddOrUpdatePromotion(db, image, new List<Promotion>(), Path.Combine(TestApp.DataFolder, "photo.jpg"));
                 service.AddOrUpdatePromotion(db, video, new List<Promotion>(), Path.Combine(TestApp.DataFolder, "clip.mp4"));
                 var stored = db.ChangeTracker.Entries<Promotion>().Select(e => e.Entity).ToDictionary(p => p.Id);

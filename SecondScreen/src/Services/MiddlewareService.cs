@@ -515,7 +515,7 @@ namespace SecondScreen.Services
                     switch (importPromo.PlacementType)
                     {
                         case (int)PlacementTypes.HTML_APP:
-                        case (int)PlacementTypes.Video:
+                        case (int)PlacementTypes.VIDEO:
                         case (int)PlacementTypes.Audio:
                             //Filepath or url passed in
                             dataFile = new DataFile() { Id = Guid.NewGuid().ToString(), Data = File.ReadAllBytes(fileName) };
