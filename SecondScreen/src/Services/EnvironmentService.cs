@@ -178,7 +178,7 @@ namespace SecondScreen.Services
             }
             else
             {
-                return "NOT AVAILABLE";
+                return NOT_AVAILABLE;
             }
         }
 

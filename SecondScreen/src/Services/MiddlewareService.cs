@@ -314,7 +314,7 @@ namespace SecondScreen.Services
         /// <returns></returns>
         public string GetMacAddress()
         {
-            string macAddress = "NOT AVAILABLE";
+            string macAddress = NOT_AVAILABLE;
 
             try
             {
