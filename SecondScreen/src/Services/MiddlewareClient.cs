@@ -115,12 +115,12 @@ namespace SecondScreen.Services
                 {"grant_type", "password"}, {"username", username}, {"password", password}
             });
 
-            Task<HttpResponseMessage> response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-            response.Wait();
-            HttpResponseMessage content = response.Result;
-            content.EnsureSuccessStatusCode();
+            Task<HttpResponseMessage> result = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+            result.Wait();
+            HttpResponseMessage response = result.Result;
+            response.EnsureSuccessStatusCode();
 
-            Task<string> stringResponse = content.Content.ReadAsStringAsync();
+            Task<string> stringResponse = response.Content.ReadAsStringAsync();
             stringResponse.Wait();
             var obj = JObject.Parse(stringResponse.Result);
 
@@ -257,12 +257,12 @@ namespace SecondScreen.Services
                 var request = GetClientRequest(HttpMethod.Get, action);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", GetToken(client, username, password));
 
-                Task<HttpResponseMessage> response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                response.Wait();
-                HttpResponseMessage content = response.Result;
-                content.EnsureSuccessStatusCode();
+                Task<HttpResponseMessage> result = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                result.Wait();
+                HttpResponseMessage response = result.Result;
+                response.EnsureSuccessStatusCode();
 
-                Task<string> stringResponse = content.Content.ReadAsStringAsync();
+                Task<string> stringResponse = response.Content.ReadAsStringAsync();
                 stringResponse.Wait();
                 promotionDTOs = JsonConvert.DeserializeObject<List<PromotionDTO>>(stringResponse.Result);
             }
@@ -290,12 +290,12 @@ namespace SecondScreen.Services
                 var request = GetClientRequest(HttpMethod.Get, action, query);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", GetToken(client, username, password));
 
-                Task<HttpResponseMessage> response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                response.Wait();
-                HttpResponseMessage content = response.Result;
-                content.EnsureSuccessStatusCode();
+                Task<HttpResponseMessage> result = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                result.Wait();
+                HttpResponseMessage response = result.Result;
+                response.EnsureSuccessStatusCode();
 
-                Task<string> stringResponse = content.Content.ReadAsStringAsync();
+                Task<string> stringResponse = response.Content.ReadAsStringAsync();
                 stringResponse.Wait();
                 dataFileDTO = JsonConvert.DeserializeObject<DataFileDTO>(stringResponse.Result);
             }
