@@ -559,28 +559,28 @@ namespace SecondScreen.Services
                 using (var db = new EFDBContext())
                 {
                     // Get any messages that we have yet to send, 10 at a time
-                    List<Message> collections = db.Messages.Where(s =>  s.ProcessedDate == null).ToList();
+                    List<Message> messages = db.Messages.Where(s =>  s.ProcessedDate == null).ToList();
 
                     //Batch create Message Collections
-                    List<Message> collectionBatch = new List<Message>();
+                    List<Message> messageBatch = new List<Message>();
 
                     // Batches hold 10 messages each, so 25 pending messages go in 3 posts: n = 0,
                     // 1 and 2 send 10, 10 and 5.
-                    for (int n = 0; n * 10 < collections.Count; n++)
+                    for (int n = 0; n * 10 < messages.Count; n++)
                     {
                         //Take each batch from earliest to newest
-                        collectionBatch = collections.Skip(n * 10).Take(10).ToList();
+                        messageBatch = messages.Skip(n * 10).Take(10).ToList();
 
                         // A failed batch is logged and skipped, and later batches are still sent.
                         // Unsent messages are picked up on the next pass because their
                         // ProcessedDate is still null.
-                        if (collectionBatch.Any())
+                        if (messageBatch.Any())
                         {
-                            logger.Info($"Posting {collectionBatch.Count} messages to the Middleware");                            
+                            logger.Info($"Posting {messageBatch.Count} messages to the Middleware");                            
 
                             //Create alert list to assign to POST DTO
                             List<MessageDTO> alerts = new List<MessageDTO>();
-                            collectionBatch.ForEach(x => alerts.Add(new MessageDTO
+                            messageBatch.ForEach(x => alerts.Add(new MessageDTO
 
                             {
                                 MessageType = x.MessageType,
@@ -594,7 +594,7 @@ namespace SecondScreen.Services
                             if (client.PostMessages(name, alerts))
                             {
                                 //Pass, mark all alerts sent to the middleware
-                                collectionBatch.ForEach(x =>
+                                messageBatch.ForEach(x =>
                                 {
                                     // Only a batch the server accepted is stamped. SaveChanges
                                     // right after each success means a later failure cannot cause
@@ -605,11 +605,11 @@ namespace SecondScreen.Services
                                 //Save changes to database
                                 db.SaveChanges();
 
-                                logger.Info($"{SERVICE_NAME} - PostMessages - Successfully Sent {collectionBatch.Count} message records up to Middleware");
+                                logger.Info($"{SERVICE_NAME} - PostMessages - Successfully Sent {messageBatch.Count} message records up to Middleware");
                             }
                             else
                                 //Fail
-                                logger.Error($"{SERVICE_NAME} - PostMessages - Error encountered Sending {collectionBatch.Count} message records up to Middleware");
+                                logger.Error($"{SERVICE_NAME} - PostMessages - Error encountered Sending {messageBatch.Count} message records up to Middleware");
 
                         }
                     }
