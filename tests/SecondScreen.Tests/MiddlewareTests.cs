@@ -13,7 +13,7 @@ using Xunit;
 namespace SecondScreen.Tests
 {
     /// <summary>
-    /// Jobs 5 to 10: the App's middleware service against the stand-in, and services of their own.
+    /// The App's middleware service against the stand-in, and services of their own.
     /// </summary>
     public class MiddlewareTests
     {

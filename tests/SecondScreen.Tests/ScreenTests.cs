@@ -20,7 +20,7 @@ using Xunit;
 namespace SecondScreen.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4: the start, the sales screen and the ads, through the App that TestApp starts.
+    /// The start, the sales screen and the ads, through the App that TestApp starts.
     /// </summary>
     public class ScreenTests
     {
